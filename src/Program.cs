@@ -11,6 +11,7 @@ namespace AzureDevOpsVariableChecking
     class Program
     {
         private const int ERROR_BAD_SCOPING = 160;
+        private const int ERROR_UNREADABLE_DEFINITION = 1;
         static void Main(string[] args)
         {
             // Fixed at ten slots, so at most five ignored environments fit (args 5 to 14); an
@@ -118,6 +119,8 @@ namespace AzureDevOpsVariableChecking
                 // Only the response body is printed on failure, never the arguments, so the PAT
                 // stays out of the log.
                 Console.WriteLine(response.Content ?? "");
+                // No check was done, so the step must not pass.
+                Environment.ExitCode = ERROR_UNREADABLE_DEFINITION;
             }
         }
     }

@@ -90,10 +90,12 @@ namespace AzureDevOpsVariableChecking
             Assert.Contains("Unauthorized: the personal access token is not valid.", output);
             Assert.DoesNotContain("wrong-pat-42", output);
             Assert.DoesNotContain("Processing", output);
+            Assert.Equal(1, exitCode);
 
             output = Run("Shop 9 secret me URL", out exitCode);
             Assert.Contains("No release definition 9 in project Shop.", output);
             Assert.DoesNotContain("Processing", output);
+            Assert.Equal(1, exitCode);
         }
     }
 }
