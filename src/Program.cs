@@ -14,7 +14,7 @@ namespace AzureDevOpsVariableChecking
         private const int ERROR_UNREADABLE_DEFINITION = 1;
         static void Main(string[] args)
         {
-            // Fixed at ten slots, so at most five ignored environments fit (args 5 to 14); an
+            // Fixed at ten slots, so at most ten ignored environments fit (args 5 to 14); an
             // eleventh extra argument throws before any request is made.
             string[] environments = new string[10];
             Console.WriteLine("HELLO WORLD!!! Testing {0} in {1}", args[0],args[1]);
