@@ -45,7 +45,7 @@ namespace AzureDevOpsVariableChecking
             try
             {
                 var json = JObject.Parse(response.Content);
-                Console.WriteLine("Processing {0} environments", json["environments"].Count().ToString());
+                Console.WriteLine("Processing {0} environments", json["environments"].Count());
 
                 for (int i=0; i< environments.Length; i++)
                 {
@@ -68,8 +68,8 @@ namespace AzureDevOpsVariableChecking
                     IList<string> vars = JObject.Parse(json["environments"][i]["variables"].ToString()).Properties().Select(p => p.Name).ToList();
                     for(int j=0;j<vars.Count();j++)
                     {
-                        if(!(allVariables.Contains(vars[j].ToString())))
-                        allVariables.Add(vars[j].ToString());
+                        if(!(allVariables.Contains(vars[j])))
+                        allVariables.Add(vars[j]);
                     }
                     
                 }
@@ -78,7 +78,6 @@ namespace AzureDevOpsVariableChecking
                 {
                     try
                     {
-                        int count = json["environments"][i]["variables"].Count();
                         // parse the scoped variables for each build.
                         // You cannot directly index these properties so we take the variables and create a list.
                         IList<string> vars = JObject.Parse(json["environments"][i]["variables"].ToString()).Properties().Select(p => p.Name).ToList();
@@ -114,7 +113,7 @@ namespace AzureDevOpsVariableChecking
                 }
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Only the response body is printed on failure, never the arguments, so the PAT
                 // stays out of the log.
